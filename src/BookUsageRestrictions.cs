@@ -43,7 +43,7 @@ public static class BookUsageRestrictions
     private const ushort BookOfBonesID = 115;
     private const ushort BookOfStonesID = 15027;
 
-    private const string UnnamedPluginGUID = "com.github.exampleuser.UnnamedProducts";
+    private const string UnnamedPluginGUID = "com.github.MiiMii1205.UnnamedProducts";
     private const string UnnamedBookName = "UnnamedBookOfBones";
 
     private static MethodInfo isUnnamedMethod;
@@ -77,7 +77,7 @@ public static class BookUsageRestrictions
         }
 
         // 3) Unnamed Book of Bones нельзя открыть в каменном облике
-        if (IsUnnamedBookOfBones(item) && StoneTransformation.IsTransformed(character))
+        if (IsUnnamedItem(item, UnnamedBookName) && StoneTransformation.IsTransformed(character))
         {
             return true;
         }
@@ -85,7 +85,7 @@ public static class BookUsageRestrictions
         return false;
     }
 
-    private static bool IsUnnamedBookOfBones(Item item)
+    internal static bool IsUnnamedItem(Item item, string unnamedName)
     {
         if (item == null)
         {
@@ -102,7 +102,7 @@ public static class BookUsageRestrictions
         string objectName = item.gameObject.name;
 
         if (string.IsNullOrEmpty(objectName) ||
-            objectName.IndexOf(UnnamedBookName, StringComparison.OrdinalIgnoreCase) < 0)
+            objectName.IndexOf(unnamedName, StringComparison.OrdinalIgnoreCase) < 0)
         {
             return false;
         }
