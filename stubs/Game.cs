@@ -138,15 +138,21 @@ public class CharacterAfflictions : MonoBehaviour
     public bool AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false)
     {
         if (amount <= 0f) return false;
-        SetStatus(statusType, GetCurrentStatus(statusType) + amount);
+        Set(statusType, GetCurrentStatus(statusType) + amount);
+        PushStatuses();
         return true;
     }
 
     public void SetStatus(STATUSTYPE statusType, float amount, bool pushStatus = true)
     {
+        Set(statusType, amount);
+        if (pushStatus) PushStatuses();
+    }
+
+    private void Set(STATUSTYPE statusType, float amount)
+    {
         currentStatuses[(int)statusType] = Mathf.Clamp01(amount);
         character.ClampStamina();
-        if (pushStatus) PushStatuses();
     }
 
     /// <summary>

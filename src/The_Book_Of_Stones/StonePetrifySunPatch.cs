@@ -59,7 +59,10 @@ public static class StonePetrifySunPatch
         }
     }
     
+    // Runs before the other AddStatus prefixes: Lib.Harmony skips the later bool prefixes once one
+    // returns false, and the status filter refuses Infection for stone characters.
     [HarmonyPrefix]
+    [HarmonyPriority(Priority.First)]
     private static bool Prefix(
         CharacterAfflictions __instance,
         CharacterAfflictions.STATUSTYPE statusType,
