@@ -12,13 +12,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
 
-        public string GUID { get; }
         public string Name { get; }
     }
 

@@ -282,7 +282,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal List<Transform> children = new List<Transform>();
@@ -296,12 +296,6 @@ namespace UnityEngine
             get => parentTransform;
             set => SetParent(value);
         }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -594,9 +588,6 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion { q = N.Quaternion.Identity };
 
-        public static Quaternion Euler(float x, float y, float z) =>
-            new Quaternion { q = N.Quaternion.CreateFromYawPitchRoll(y * (float)Math.PI / 180f, x * (float)Math.PI / 180f, z * (float)Math.PI / 180f) };
-
         public static Quaternion Inverse(Quaternion rotation) => new Quaternion { q = N.Quaternion.Inverse(rotation.q) };
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion { q = a.q * b.q };
@@ -610,8 +601,6 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         internal N.Matrix4x4 m;
-
-        public static Matrix4x4 identity => new Matrix4x4 { m = N.Matrix4x4.Identity };
 
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) =>
             new Matrix4x4 { m = N.Matrix4x4.CreateScale(scale.Num) * N.Matrix4x4.CreateFromQuaternion(rotation.q) * N.Matrix4x4.CreateTranslation(position.Num) };

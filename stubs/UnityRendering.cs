@@ -55,7 +55,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name));
         public void SetMatrix(int id, Matrix4x4 value) => values[id] = value;
-        public Matrix4x4 GetMatrix(int id) => Get<Matrix4x4>(id);
     }
 
     public class Material : PropertySheet
@@ -80,12 +79,7 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
     }
 
-    public sealed class MaterialPropertyBlock : PropertySheet
-    {
-        public bool isEmpty => values.Count == 0;
-
-        public void Clear() => values.Clear();
-    }
+    public sealed class MaterialPropertyBlock : PropertySheet { }
 
     public class Texture : Object
     {

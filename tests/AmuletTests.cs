@@ -62,6 +62,11 @@ public class AmuletTests : HostTest
         aura.GetComponent<Action_ApplyAffliction>().affliction = new Affliction();
         aura.StartUsePrimary();
         Assert.Empty(player.refs.afflictions.afflictionList);
+
+        Sync(player).RequestSetStoneState(false);
+        Sync(player).RequestSetStoneState(true);
+        stamina.StartUsePrimary();
+        Assert.Equal(20, player.data.petrifyAmount);
     }
 
     [Fact]
