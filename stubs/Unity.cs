@@ -108,19 +108,16 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] componentTypes)
         {
             this.name = name;
+            Engine.gameObjects.Add(this);
             bool rect = componentTypes.Contains(typeof(RectTransform));
             transform = rect ? new RectTransform() : new Transform();
             Attach(transform);
             foreach (Type type in componentTypes)
                 if (type != typeof(RectTransform)) AddComponent(type);
         }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => active;
 
@@ -177,20 +174,13 @@ namespace UnityEngine
             foreach (Transform child in transform.children) child.gameObject.Collect(found, includeInactive);
         }
 
-        public static GameObject Find(string name) =>
-            Engine.Roots().Select(root => root.gameObject.FindActive(name)).FirstOrDefault(found => found != null);
-
-        private GameObject FindActive(string objectName)
-        {
-            if (!activeInHierarchy) return null;
-            if (name == objectName) return this;
-            return transform.children.Select(child => child.gameObject.FindActive(objectName)).FirstOrDefault(found => found != null);
-        }
+        public static GameObject Find(string name) => Engine.gameObjects.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
         internal static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
             GameObject copy = (GameObject)source.CloneObject();
             copy.components = new List<Component>();
+            Engine.gameObjects.Add(copy);
             map[source] = copy;
             foreach (Component component in source.components)
             {
@@ -424,6 +414,7 @@ namespace UnityEngine
     internal static class Engine
     {
         private static readonly List<Behaviour> behaviours = new List<Behaviour>();
+        internal static readonly List<GameObject> gameObjects = new List<GameObject>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -431,12 +422,10 @@ namespace UnityEngine
 
         internal static IEnumerable<Behaviour> Live() => behaviours.Where(b => b != null).ToArray();
 
-        internal static IEnumerable<Transform> Roots() =>
-            Live().Select(b => b.transform).Where(t => t.parent == null).Distinct();
-
         internal static void Frame()
         {
             behaviours.RemoveAll(b => b.destroyed);
+            gameObjects.RemoveAll(g => g.destroyed);
             foreach (Behaviour behaviour in behaviours.ToArray())
             {
                 if (!behaviour.isActiveAndEnabled) continue;
