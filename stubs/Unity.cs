@@ -187,11 +187,8 @@ namespace UnityEngine
                 Component clone = (Component)component.CloneObject();
                 clone.awake = false;
                 clone.started = false;
-                if (clone is Transform transform)
-                {
-                    transform.children = new List<Transform>();
-                    copy.transform = transform;
-                }
+                clone.Cloned();
+                if (clone is Transform transform) copy.transform = transform;
                 copy.Attach(clone);
                 map[component] = clone;
             }
@@ -232,6 +229,11 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        /// <summary>
+        /// Gives a fresh copy its own collections, which the shallow copy shares with the original.
+        /// </summary>
+        internal virtual void Cloned() { }
 
         internal void Wake()
         {
@@ -280,6 +282,8 @@ namespace UnityEngine
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
+
+        internal override void Cloned() => children = new List<Transform>();
 
         public Transform parent
         {

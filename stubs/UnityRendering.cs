@@ -107,18 +107,13 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
         public bool playOnAwake = true, loop, isPlaying;
         public float spatialBlend, volume = 1f, pitch = 1f, minDistance = 1f, maxDistance = 500f;
         public AudioRolloffMode rolloffMode;
 
         public void Stop() => isPlaying = false;
 
-        public void PlayOneShot(AudioClip oneShot)
-        {
-            clip = oneShot;
-            isPlaying = true;
-        }
+        public void PlayOneShot(AudioClip clip) => isPlaying = true;
     }
 
     public class Mesh : Object
@@ -148,11 +143,18 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] shared = new Material[0];
-        private readonly HashSet<Material> instances = new HashSet<Material>();
+        private HashSet<Material> instances = new HashSet<Material>();
         private MaterialPropertyBlock block = new MaterialPropertyBlock();
         private Dictionary<int, MaterialPropertyBlock> slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
 
         public bool enabled = true;
+
+        internal override void Cloned()
+        {
+            shared = (Material[])shared.Clone();
+            instances = new HashSet<Material>(instances);
+            slotBlocks = new Dictionary<int, MaterialPropertyBlock>(slotBlocks);
+        }
 
         public Material[] sharedMaterials
         {
@@ -193,11 +195,8 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = Copy(properties, new MaterialPropertyBlock());
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            slotBlocks = new Dictionary<int, MaterialPropertyBlock>(slotBlocks);
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) =>
             slotBlocks[materialIndex] = Copy(properties, new MaterialPropertyBlock());
-        }
 
         private static MaterialPropertyBlock Copy(MaterialPropertyBlock from, MaterialPropertyBlock to)
         {
