@@ -87,7 +87,8 @@ namespace PEAKLib.Core
             foreach (string[] prefab in bundle.Prefabs)
             {
                 Type action = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(prefab[2])).First(t => t != null);
-                GamePrefabs.Items[ushort.Parse(prefab[1])] = GamePrefabs.CreateItem(Path.GetFileNameWithoutExtension(prefab[0]), ushort.Parse(prefab[1]), action);
+                ushort itemID = ushort.Parse(prefab[1]);
+                GamePrefabs.Items[itemID] = GamePrefabs.CreateItem(Path.GetFileNameWithoutExtension(prefab[0]), itemID, action);
             }
         }
     }
