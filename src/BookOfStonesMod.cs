@@ -58,9 +58,9 @@ public static class StoneMirrorVisibility
                 continue;
             }
 
-            // Renderer.materials returns this renderer's own material instances, so the change
-            // stays on the local character.
-            Material[] mats = renderer.materials;
+            // The stone materials on these renderers are already this renderer's own copies, so
+            // sharedMaterials changes only the local character and makes no new instances.
+            Material[] mats = renderer.sharedMaterials;
 
             foreach (Material mat in mats)
             {

@@ -143,7 +143,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] shared = new Material[0];
-        private HashSet<Material> instances = new HashSet<Material>();
         private MaterialPropertyBlock block = new MaterialPropertyBlock();
         private Dictionary<int, MaterialPropertyBlock> slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
 
@@ -152,7 +151,6 @@ namespace UnityEngine
         internal override void Cloned()
         {
             shared = (Material[])shared.Clone();
-            instances = new HashSet<Material>(instances);
             slotBlocks = new Dictionary<int, MaterialPropertyBlock>(slotBlocks);
         }
 
@@ -166,24 +164,6 @@ namespace UnityEngine
         {
             get => shared.FirstOrDefault();
             set => shared = new[] { value };
-        }
-
-        /// <summary>
-        /// Gives this renderer its own copy of each material the first time, as the engine does.
-        /// </summary>
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < shared.Length; i++)
-                {
-                    if (shared[i] == null || instances.Contains(shared[i])) continue;
-                    Material copy = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
-                    instances.Add(copy);
-                    shared[i] = copy;
-                }
-                return sharedMaterials;
-            }
         }
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;

@@ -1,3 +1,4 @@
+using System.Linq;
 using Photon.Pun;
 using Photon.Realtime;
 using The_Book_Of_Stones;
@@ -86,8 +87,9 @@ public class ViewTests : HostTest
     {
         Character player = StonePlayer();
         Renderer body = player.refs.hideTheBody.body;
-        NewCamera("Eye", player.Head).Render();
-        Camera mirror = NewCamera("MirrorCamera", player.Head, typeof(Camera), typeof(Probe), typeof(Mirror));
+        Camera eye = NewCamera("Eye", player.Head);
+        eye.Render();
+        Camera mirror = NewCamera("MirrorCamera", player.Head + new Vector3(0f, 0f, 3f), typeof(Camera), typeof(Probe), typeof(Mirror));
         Probe probe = mirror.GetComponent<Probe>();
         probe.target = body;
         mirror.Render();
@@ -107,7 +109,19 @@ public class ViewTests : HostTest
         broken.RenderMirror();
         Assert.Equal(0f, probe.seen);
         Assert.Equal(1f, body.sharedMaterial.GetFloat("_VertexGhost"));
+
+        eye.transform.position = player.Head + new Vector3(0f, 0f, 6f);
+        eye.Render();
+        Assert.Equal(new[] { 0f, 0f, 0f, 0f }, Ghosts(player));
+        eye.transform.position = player.Head;
+        eye.Render();
+        Assert.Equal(new[] { 1f, 1f, 1f, 1f }, Ghosts(player));
     }
+
+    private static float[] Ghosts(Character player) => player.GetComponentsInChildren<Renderer>(true)
+        .SelectMany(renderer => renderer.sharedMaterials)
+        .Where(material => material.HasProperty("_VertexGhost"))
+        .Select(material => material.GetFloat("_VertexGhost")).ToArray();
 
     [Fact]
     public void ANewLookKeepsTheStoneAndShowsAfterwards()
