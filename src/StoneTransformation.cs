@@ -790,9 +790,9 @@ public static class StoneTransformation
             saved.Renderer.sharedMaterials = saved.OriginalMaterials;
             saved.Renderer.enabled = saved.OriginalEnabled;
 
-            // Removes the stone matrices set on the whole renderer before the per-slot blocks are
-            // written back.
-            saved.Renderer.SetPropertyBlock(null);
+            // Writes back the block saved on the whole renderer, which also removes the stone
+            // matrices, before the per-slot blocks are written back.
+            saved.Renderer.SetPropertyBlock(saved.OriginalPropertyBlock);
 
             for (int i = 0; i < saved.OriginalMaterialPropertyBlocks.Count; i++)
             {

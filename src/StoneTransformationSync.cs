@@ -580,10 +580,10 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
 
         UnityEngine.Debug.Log("[Book Of Stones] Sending stone state: " + isStone);
         // The screen effect plays on every request with isStone true, even if the character is
-        // already stone.
-        if (isStone)
+        // already stone, and ends when the character turns back.
+        if (isStone || wasStone)
         {
-            PlayStoneTransformationScreenFX(false);
+            PlayStoneTransformationScreenFX(!isStone);
         }
         // RpcTarget.All includes this client, so the local stone state changes only through
         // RPC_SetStoneState.

@@ -111,7 +111,6 @@ namespace UnityEngine
         public GameObject(string name, params Type[] componentTypes)
         {
             this.name = name;
-            Engine.gameObjects.Add(this);
             bool rect = componentTypes.Contains(typeof(RectTransform));
             transform = rect ? new RectTransform() : new Transform();
             Attach(transform);
@@ -174,13 +173,10 @@ namespace UnityEngine
             foreach (Transform child in transform.children) child.gameObject.Collect(found, includeInactive);
         }
 
-        public static GameObject Find(string name) => Engine.gameObjects.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-
         internal static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
             GameObject copy = (GameObject)source.CloneObject();
             copy.components = new List<Component>();
-            Engine.gameObjects.Add(copy);
             map[source] = copy;
             foreach (Component component in source.components)
             {
@@ -418,7 +414,6 @@ namespace UnityEngine
     internal static class Engine
     {
         private static readonly List<Behaviour> behaviours = new List<Behaviour>();
-        internal static readonly List<GameObject> gameObjects = new List<GameObject>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -429,7 +424,6 @@ namespace UnityEngine
         internal static void Frame()
         {
             behaviours.RemoveAll(b => b.destroyed);
-            gameObjects.RemoveAll(g => g.destroyed);
             foreach (Behaviour behaviour in behaviours.ToArray())
             {
                 if (!behaviour.isActiveAndEnabled) continue;

@@ -50,7 +50,7 @@ public class BookTests : HostTest
         Assert.Equal(0f, Status(player, Weight));
         Assert.Empty(afflictions.afflictionList);
         Assert.Equal(0.1f, Sync(player).StoneCurse);
-        Assert.True(GameObject.Find("StoneTransformationAudio").GetComponent<AudioSource>().isPlaying);
+        Assert.True(Object.FindObjectsOfType<AudioSource>().Single(a => a.name == "StoneTransformationAudio").isPlaying);
         Assert.True(GUIManager.instance.petrifySVFXFull.playing);
     }
 
@@ -60,6 +60,9 @@ public class BookTests : HostTest
         Character player = Player();
         Renderer body = player.refs.hideTheBody.body;
         Material original = body.sharedMaterial;
+        MaterialPropertyBlock tint = new MaterialPropertyBlock();
+        tint.SetColor("_Tint", new Color(0.9f, 0.1f, 0.1f));
+        player.refs.hideTheBody.headRend.SetPropertyBlock(tint);
         player.refs.afflictions.SetStatus(Curse, 0.3f);
         player.refs.afflictions.SetStatus(Hunger, 0.2f);
         Item book = Track(GamePrefabs.SpawnItem(15027, player));
@@ -71,6 +74,9 @@ public class BookTests : HostTest
         MaterialPropertyBlock block = new MaterialPropertyBlock();
         body.GetPropertyBlock(block, 0);
         Assert.Equal(new Color(0.8f, 0.6f, 0.5f), block.GetColor("_SkinColor"));
+        player.refs.hideTheBody.headRend.GetPropertyBlock(block);
+        Assert.Equal(new Color(0.9f, 0.1f, 0.1f), block.GetColor("_Tint"));
+        Assert.False(GUIManager.instance.petrifySVFXFull.playing || GUIManager.instance.petrifySVFX2Full.playing);
         Assert.Equal(0.2f, Status(player, Curse), 4);
         Assert.Equal(0.2f, Status(player, Hunger));
         Assert.Equal(0.025f, Status(player, Weight));
