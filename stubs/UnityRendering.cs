@@ -148,11 +148,7 @@ namespace UnityEngine
 
         public bool enabled = true;
 
-        internal override void Cloned()
-        {
-            shared = (Material[])shared.Clone();
-            slotBlocks = new Dictionary<int, MaterialPropertyBlock>(slotBlocks);
-        }
+        internal override void Cloned() => slotBlocks = new Dictionary<int, MaterialPropertyBlock>(slotBlocks);
 
         public Material[] sharedMaterials
         {
