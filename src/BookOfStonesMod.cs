@@ -416,8 +416,9 @@ public static class StoneStatusPatch
         if (__instance == null)
             return true;
 
-        // Zero or negative amounts always pass, so a status can still be cleared while stone.
-        if (amount <= 0f)
+        // Zero or negative amounts, and amounts no higher than the current value, always pass, so a
+        // status can still be cleared or lowered while stone.
+        if (amount <= 0f || amount <= __instance.GetCurrentStatus(statusType))
             return true;
 
         Character character =

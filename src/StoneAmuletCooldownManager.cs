@@ -556,6 +556,11 @@ public sealed class StoneAmuletCooldownManager : MonoBehaviour
             foreach (CrystalVisual visual in pair.Value)
             {
                 RestoreCrystal(visual);
+
+                if (visual.GreyMaterial != null)
+                {
+                    Destroy(visual.GreyMaterial);
+                }
             }
         }
 
@@ -578,6 +583,11 @@ public sealed class StoneAmuletCooldownManager : MonoBehaviour
             foreach (CrystalVisual visual in pair.Value)
             {
                 RestoreCrystal(visual);
+
+                if (visual.GreyMaterial != null)
+                {
+                    Destroy(visual.GreyMaterial);
+                }
             }
         }
 

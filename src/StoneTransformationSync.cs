@@ -228,9 +228,9 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
                     sync.HandleStonePetrify(0.3f);
                 }
 
-                
+                return false;
             }
-            return false;
+            return true;
         }
     }
 

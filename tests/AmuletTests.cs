@@ -67,6 +67,11 @@ public class AmuletTests : HostTest
         Sync(player).RequestSetStoneState(true);
         stamina.StartUsePrimary();
         Assert.Equal(20, player.data.petrifyAmount);
+        modify.statusType = Hunger;
+        modify.changeAmount = 0.2f;
+        stamina.StartUsePrimary();
+        Assert.Equal(0.2f, Status(player, Hunger));
+        Assert.Equal(20, player.data.petrifyAmount);
     }
 
     [Fact]

@@ -20,6 +20,8 @@ public class RuleTests : HostTest
         Assert.Equal(new[] { 0.5f, 0.1f, 0f }, new[] { Status(player, Hunger), Status(player, Weight), Status(player, Cold) });
         afflictions.SetStatus(Hunger, 0f);
         Assert.Equal(0f, Status(player, Hunger));
+        afflictions.SetStatus(Weight, 0.05f);
+        Assert.Equal(0.05f, Status(player, Weight));
 
         Character plain = Player();
         plain.refs.afflictions.AddStatus(Cold, 0.1f);

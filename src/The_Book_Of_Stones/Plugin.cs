@@ -210,6 +210,7 @@ public class Plugin : BaseUnityPlugin
 					AssignStoneTextures();
 					LogShaderTextureProperties();
 					Logger.LogInfo("[Book Of Stones] AssetBundle initialization finished!");
+                }
 					
                     // 5.25.4. Загрузка иконки Stone Curse.
                     string iconKey = null;
@@ -243,7 +244,6 @@ public class Plugin : BaseUnityPlugin
                         Logger.LogError("[Book Of Stones] icon_stonecurse not found in AssetBundle!");
                     }
 
-                }
             }
         );
     }
