@@ -3,7 +3,7 @@ using HarmonyLib;
 using Peak.Afflictions;
 using UnityEngine;
 
-// 17.6. Блокировка негативных прямых аффликшенов (радиация и т.д.) для Stone
+// Блокировка негативных прямых аффликшенов (радиация и т.д.) для Stone
 /// <summary>
 /// Блокирует любые Affliction_RadiateInfiniteStam для персонажей в состоянии Stone.
 /// </summary>
@@ -34,7 +34,7 @@ public static class StoneRadiateInfiniteStamPatch
     }
 }
 
-// 17.6. Запрет HealAll и Invincibility для Stone
+// Запрет HealAll и Invincibility для Stone
 /// <summary>
 /// Блокирует восстанавливающие HealAll и Invincibility для персонажей в состоянии Stone.
 /// Не блокирует мгновенный DeathAffliction.

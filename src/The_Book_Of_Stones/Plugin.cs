@@ -180,7 +180,6 @@ public class Plugin : BaseUnityPlugin
 
                 Logger.LogInfo("[Book Of Stones] Content registered!");
 
-                // после StoneTransformationSound
                 StoneMaterial = peakBundle.LoadAsset<Material>("assets/_МОД/materials/bookofstones/Челpetri/m_bookofstones_petrified.mat");
 
                 if (StoneMaterial == null)
@@ -212,7 +211,7 @@ public class Plugin : BaseUnityPlugin
 					Logger.LogInfo("[Book Of Stones] AssetBundle initialization finished!");
                 }
 					
-                    // 5.25.4. Загрузка иконки Stone Curse.
+                    // Загрузка иконки Stone Curse.
                     string iconKey = null;
 
                     foreach (string name in peakBundle.GetAllAssetNames())
