@@ -180,7 +180,7 @@ public sealed class StoneAmuletCooldownManager : MonoBehaviour
             // Update.
             if (state.CurrentCharges <= 0 &&
                 state.CooldownEndTime > Time.time &&
-                IsHeldByStoneCharacter(item))
+                IsHeldByThisCharacter(item))
             {
                 ApplyGrey(visual);
             }
@@ -319,7 +319,7 @@ public sealed class StoneAmuletCooldownManager : MonoBehaviour
             }
 
             // Only items held by this character turn grey; every other entry is restored.
-            if (grey && IsHeldByStoneCharacter(visual.Item))
+            if (grey && IsHeldByThisCharacter(visual.Item))
             {
                 ApplyGrey(visual);
             }
@@ -438,7 +438,7 @@ public sealed class StoneAmuletCooldownManager : MonoBehaviour
     /// <summary>
     /// Returns true when the item's holder is the Character on this same object.
     /// </summary>
-    private bool IsHeldByStoneCharacter(Item item)
+    private bool IsHeldByThisCharacter(Item item)
     {
         if (item == null)
         {
@@ -506,7 +506,7 @@ public sealed class StoneAmuletCooldownManager : MonoBehaviour
                     continue;
                 }
 
-                if (!IsHeldByStoneCharacter(visual.Item))
+                if (!IsHeldByThisCharacter(visual.Item))
                 {
                     // Only entries that have a grey material are restored.
                     if (visual.GreyMaterial != null)

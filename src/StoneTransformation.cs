@@ -198,9 +198,9 @@ public static class StoneTransformation
             // nothing.
             pendingAppearanceRefresh.Remove(character);
 
-            if (transformedPlayers.TryGetValue(character, out SavedAppearance element))
+            if (transformedPlayers.TryGetValue(character, out SavedAppearance appearance))
             {
-                RestoreAppearance(element);
+                RestoreAppearance(appearance);
                 transformedPlayers.Remove(character);
 
                 Debug.Log($"[Book Of Stones] Transformation removed: {character.name}");
@@ -233,12 +233,12 @@ public static class StoneTransformation
             // The curse is read now but saved and cleared only after ApplyAppearance succeeds. If
             // no renderer could be converted, curse and statuses stay as they were.
             float savedCurseAmount = 0f;
-            bool hasCursedState =
+            bool canSaveState =
                 character.IsLocal &&
                 character.refs != null &&
                 character.refs.afflictions != null;
 
-            if (hasCursedState)
+            if (canSaveState)
             {
                 savedCurseAmount = character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse);
             }
@@ -250,7 +250,7 @@ public static class StoneTransformation
             if (!IsTransformed(character))
                 return;
 
-            if (hasCursedState)
+            if (canSaveState)
             {
                 savedCurses[character] = savedCurseAmount;
                 SaveAndClearStatuses(character);
@@ -537,17 +537,17 @@ public static class StoneTransformation
 
         // Both meshes are measured in character-root space. Each renderer's own transform scale
         // counts, while the root's position and scale affect both meshes equally.
-        Matrix4x4 rendererIndicatorMatrix =
+        Matrix4x4 rendererToRootMatrix =
             characterRoot.worldToLocalMatrix * renderer.localToWorldMatrix;
 
-        Matrix4x4 referenceIndicatorMatrix =
+        Matrix4x4 referenceToRootMatrix =
             characterRoot.worldToLocalMatrix * referenceRenderer.localToWorldMatrix;
 
         float rendererDensity =
-            CalculateMeshDensity(rendererMesh, rendererIndicatorMatrix);
+            CalculateMeshDensity(rendererMesh, rendererToRootMatrix);
 
         float referenceDensity =
-            CalculateMeshDensity(referenceMesh, referenceIndicatorMatrix);
+            CalculateMeshDensity(referenceMesh, referenceToRootMatrix);
 
         Debug.Log(
             $"[Book Of Stones] UV Density: {rendererName} | " +

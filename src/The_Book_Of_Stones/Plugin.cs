@@ -139,7 +139,7 @@ public class Plugin : BaseUnityPlugin
                 }
 				
 				// Звук книги
-                string transformSoundKey2 = null;
+                string bookSoundKey = null;
 
                 foreach (string name in peakBundle.GetAllAssetNames())
                 {
@@ -147,27 +147,27 @@ public class Plugin : BaseUnityPlugin
                     // name qualifies, whatever its folder or extension.
                     if (name.IndexOf("Stone_Curse_Muted_Transformation", System.StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        transformSoundKey2 = name;
+                        bookSoundKey = name;
                         break;
                     }
                 }
 
-                if (transformSoundKey2 != null)
+                if (bookSoundKey != null)
                 {
-                    StoneBookSound = peakBundle.LoadAsset<AudioClip>(transformSoundKey2);
+                    StoneBookSound = peakBundle.LoadAsset<AudioClip>(bookSoundKey);
 
                     if (StoneBookSound != null)
                     {
                         Logger.LogInfo(
                             "[Book Of Stones] Book sound loaded: " +
-                            transformSoundKey2
+                            bookSoundKey
                         );
                     }
                     else
                     {
                         Logger.LogError(
                             "[Book Of Stones] Failed to load book sound: " +
-                            transformSoundKey2
+                            bookSoundKey
                         );
                     }
                 }
@@ -427,11 +427,11 @@ public class Plugin : BaseUnityPlugin
 
             if (propertyType == ShaderPropertyType.Texture)
             {
-                Texture t = StoneMaterial.GetTexture(propertyName);
+                Texture texture = StoneMaterial.GetTexture(propertyName);
 
                 Logger.LogInfo(
                     "[Book Of Stones]    Texture: " +
-                    (t != null ? t.name : "NULL")
+                    (texture != null ? texture.name : "NULL")
                 );
             }
             else if (propertyType == ShaderPropertyType.Float ||

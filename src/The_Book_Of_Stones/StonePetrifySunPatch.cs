@@ -27,13 +27,13 @@ public static class StonePetrifySunPatch
             Type weatherApi = AccessTools.TypeByName("TrueFinalAscent.FinalAscentWeatherApi");
             if (weatherApi != null)
             {
-                System.Reflection.PropertyInfo p =
+                System.Reflection.PropertyInfo sourceProperty =
                     weatherApi.GetProperty("Source",
                         System.Reflection.BindingFlags.Public |
                         System.Reflection.BindingFlags.NonPublic |
                         System.Reflection.BindingFlags.Static);
-                if (p != null)
-                    sourceGetter = p.GetGetMethod(nonPublic: true);
+                if (sourceProperty != null)
+                    sourceGetter = sourceProperty.GetGetMethod(nonPublic: true);
             }
             if (sourceGetter == null)
             {
