@@ -7,13 +7,11 @@ public class Action_BecomeStone : ItemAction
     
     public override void RunAction()
     {
-        UnityEngine.Debug.Log("[Book Of Stones] Action_BecomeStone.RunAction called!");
-
-        Character character = this.character;
+        Debug.Log("[Book Of Stones] Action_BecomeStone.RunAction called!");
 
         if (character == null)
         {
-            UnityEngine.Debug.LogError("[Book Of Stones] Character is NULL!");
+            Debug.LogError("[Book Of Stones] Character is NULL!");
             return;
         }
 
@@ -29,7 +27,7 @@ public class Action_BecomeStone : ItemAction
 
         if (sync == null)
         {
-            UnityEngine.Debug.LogError("[Book Of Stones] StoneTransformationSync not found!");
+            Debug.LogError("[Book Of Stones] StoneTransformationSync not found!");
             return;
         }
 

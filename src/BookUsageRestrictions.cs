@@ -141,12 +141,11 @@ public static class BookUsageRestrictions
                 new object[] { item.gameObject }
             );
 
-            return result is bool &&
-                   (bool)result;
+            return result is bool isUnnamed && isUnnamed;
         }
         catch (Exception ex)
         {
-            UnityEngine.Debug.LogWarning(
+            Debug.LogWarning(
                 "[Book Of Stones] Failed to check Unnamed Book of Bones: " +
                 ex
             );

@@ -42,7 +42,7 @@ private static Character cachedCharacter;
 
     private static object fullBodyConfigEntry;
 
-    private static System.Reflection.PropertyInfo fullBodyConfigValueProperty;
+    private static PropertyInfo fullBodyConfigValueProperty;
 
     private static readonly Dictionary<int, bool> cameraStates =
         new Dictionary<int, bool>();
@@ -438,7 +438,7 @@ private static Character cachedCharacter;
                 fullBodyConfigValueProperty.GetValue(
                     fullBodyConfigEntry);
 
-            return value is bool && (bool)value;
+            return value is bool enabled && enabled;
         }
         catch
         {

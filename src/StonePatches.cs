@@ -7,20 +7,20 @@ using UnityEngine;
 /// <summary>
 /// Блокирует любые Affliction_RadiateInfiniteStam для персонажей в состоянии Stone.
 /// </summary>
-[HarmonyPatch(typeof(CharacterAfflictions), "AddAffliction", new Type[] { typeof(Peak.Afflictions.Affliction), typeof(bool) })]
+[HarmonyPatch(typeof(CharacterAfflictions), "AddAffliction", new Type[] { typeof(Affliction), typeof(bool) })]
 public static class StoneRadiateInfiniteStamPatch
 {
     // Blocks the affliction whether it is added locally or via RPC, and even for a dead stone
     // character, unlike the healing filter below.
     [HarmonyPrefix]
-    private static bool Prefix(CharacterAfflictions __instance, Peak.Afflictions.Affliction affliction, bool fromRPC)
+    private static bool Prefix(CharacterAfflictions __instance, Affliction affliction, bool fromRPC)
     {
         if (__instance == null || __instance.character == null || affliction == null)
             return true;
 
         // Only this one affliction type is filtered here; every other type continues to the
         // original method.
-        if (!(affliction is Peak.Afflictions.Affliction_RadiateInfiniteStam))
+        if (!(affliction is Affliction_RadiateInfiniteStam))
             return true;
 
         Character stoneCharacter = __instance.character;
@@ -39,11 +39,11 @@ public static class StoneRadiateInfiniteStamPatch
 /// Блокирует восстанавливающие HealAll и Invincibility для персонажей в состоянии Stone.
 /// Не блокирует мгновенный DeathAffliction.
 /// </summary>
-[HarmonyPatch(typeof(CharacterAfflictions), "AddAffliction", new Type[] { typeof(Peak.Afflictions.Affliction), typeof(bool) })]
+[HarmonyPatch(typeof(CharacterAfflictions), "AddAffliction", new Type[] { typeof(Affliction), typeof(bool) })]
 public static class StoneHealingAfflictionPatch
 {
     [HarmonyPrefix]
-    private static bool Prefix(CharacterAfflictions __instance, Peak.Afflictions.Affliction affliction, bool fromRPC)
+    private static bool Prefix(CharacterAfflictions __instance, Affliction affliction, bool fromRPC)
     {
         if (__instance == null || __instance.character == null || affliction == null)
             return true;
@@ -58,8 +58,8 @@ public static class StoneHealingAfflictionPatch
         if (stoneCharacter.data != null && stoneCharacter.data.dead)
             return true;
 
-        if (affliction is Peak.Afflictions.Affliction_HealAll ||
-            affliction is Peak.Afflictions.Affliction_Invincibility)
+        if (affliction is Affliction_HealAll ||
+            affliction is Affliction_Invincibility)
         {
             Debug.Log("[Book Of Stones] Healing affliction blocked: " + affliction.GetType().Name);
             return false;

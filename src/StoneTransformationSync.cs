@@ -146,12 +146,12 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
             // APPLY STONE COST
             // -------------------------
 
-            if (The_Book_Of_Stones.UnnamedAmuletSupport.IsUnnamedAmulet(
+            if (UnnamedAmuletSupport.IsUnnamedAmulet(
                 item,
                 "UnnamedAmulet_SuperJump"))
             {
                 // The float Random.Range includes both ends of the range.
-                float randomPetrify = UnityEngine.Random.Range(0.02f, StoneTransformationSync.InitialStoneCurse);
+                float randomPetrify = UnityEngine.Random.Range(0.02f, InitialStoneCurse);
                 sync.HandleStonePetrify(randomPetrify);
             }
             else
@@ -218,7 +218,7 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
                     return false;
                 }
 
-                if (The_Book_Of_Stones.UnnamedAmuletSupport.IsUnnamedAmulet(item, "UnnamedAmulet_InfiniteStamina"))
+                if (UnnamedAmuletSupport.IsUnnamedAmulet(item, "UnnamedAmulet_InfiniteStamina"))
                 {
                     float randomPetrify = UnityEngine.Random.Range(0.02f, 0.5f);
                     sync.HandleStonePetrify(randomPetrify);
@@ -297,14 +297,14 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
             // APPLY STONE COST
             // -------------------------
 
-            if (The_Book_Of_Stones.UnnamedAmuletSupport.IsUnnamedAmulet(item, "UnnamedAmulet_Healing"))
+            if (UnnamedAmuletSupport.IsUnnamedAmulet(item, "UnnamedAmulet_Healing"))
             {
                 float randomPetrify = UnityEngine.Random.Range(0.02f, 0.6f);
                 sync.HandleStonePetrify(randomPetrify);
             }
             else
             {
-                sync.HandleStonePetrify(InitialStoneCurse * 1f);
+                sync.HandleStonePetrify(InitialStoneCurse);
             }
 
             // -------------------------
@@ -519,21 +519,17 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
         
     }
 
-    public StoneTransformationSync()
-    {
-    }
-
     public void RequestSetStoneState(bool isStone)
     {
         if (base.photonView == null)
         {
-            UnityEngine.Debug.LogError("[Book Of Stones] PhotonView is NULL!");
+            Debug.LogError("[Book Of Stones] PhotonView is NULL!");
             return;
         }
 
         if (!base.photonView.IsMine)
         {
-            UnityEngine.Debug.LogWarning("[Book Of Stones] Cannot change stone state: this client does not own the character.");
+            Debug.LogWarning("[Book Of Stones] Cannot change stone state: this client does not own the character.");
             return;
         }
 
@@ -541,7 +537,7 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
 
         if (character == null)
         {
-            UnityEngine.Debug.LogError("[Book Of Stones] Character not found!");
+            Debug.LogError("[Book Of Stones] Character not found!");
             return;
         }
 
@@ -557,7 +553,7 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
 
             character.data.SetPetrify(0);
 
-            UnityEngine.Debug.Log(
+            Debug.Log(
                 "[Book Of Stones] Cleared normal Petrify from stone character: " +
                 character.name +
                 " | Previous Petrify: " +
@@ -575,10 +571,10 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
             // This runs before the RPC, while IsTransformed is still false. SetStoneCurse
             // therefore skips the apply sound, the stamina clamp and the maximum check here, but
             // still syncs the value to other clients.
-            SetStoneCurse(StoneTransformationSync.InitialStoneCurse);
+            SetStoneCurse(InitialStoneCurse);
         }
 
-        UnityEngine.Debug.Log("[Book Of Stones] Sending stone state: " + isStone);
+        Debug.Log("[Book Of Stones] Sending stone state: " + isStone);
         // The screen effect plays on every request with isStone true, even if the character is
         // already stone, and ends when the character turns back.
         if (isStone || wasStone)
@@ -618,7 +614,7 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
         if (character.data.petrifyAmount >= 100)
             return;
 
-        UnityEngine.Debug.Log(
+        Debug.Log(
             "[StoneCurse] Maximum reached! Applying 100% Petrify to " +
             character.name
         );
@@ -679,7 +675,7 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
             return;
 
         AudioClip transformationSound =
-            The_Book_Of_Stones.Plugin.StoneTransformationSound;
+            Plugin.StoneTransformationSound;
 
         if (transformationSound == null)
         {
@@ -784,7 +780,7 @@ public class StoneTransformationSync : MonoBehaviourPunCallbacks
             return;
 
         AudioClip applySound =
-            The_Book_Of_Stones.Plugin.StoneCurseApplySound;
+            Plugin.StoneCurseApplySound;
 
         if (applySound == null)
         {
